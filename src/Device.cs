@@ -68,8 +68,8 @@ namespace JalraRa
         {
             // Constructing with a known identity updates the listed device and leaves this new
             // object unregistered, so callers should not keep the new instance. During a list
-            // rebuild a device found in the copy is re-added with its history, and Name and
-            // Password are not updated.
+            // rebuild a device found in the copy is re-added with its history and takes the
+            // given Name and Password.
             foreach (Device OldDevice in DeviceList)
             {
                 if (OldDevice.Identity == Identity)
@@ -85,6 +85,8 @@ namespace JalraRa
                 {
                     if (OldDevice.Identity == Identity)
                     {
+                        OldDevice.Name = Name;
+                        OldDevice.Password = Password;
                         DeviceList.Add(OldDevice);
                         return;
                     }
