@@ -42,12 +42,13 @@ namespace JalraRa.DeviceStandIn
                             string Text = Args[7];
                             int Segments = Args.Length > 8 ? int.Parse(Args[8]) : 1;
                             uint Reference = (uint)new Random().Next(1, 256);
+                            uint Timestamp = DevicePackets.Now();
                             int SegmentLength = (Text.Length + Segments - 1) / Segments;
                             for (int Number = 1; Number <= Segments; Number++)
                             {
                                 int Start = Math.Min((Number - 1) * SegmentLength, Text.Length);
                                 uint Header = Segments == 1 ? 0 : Reference << 16 | (uint)Segments << 8 | (uint)Number;
-                                Send(Client, Identity, Password, DevicePackets.MessageTypeStatus, DevicePackets.MessageArgument(Origin, DevicePackets.Now(),
+                                Send(Client, Identity, Password, DevicePackets.MessageTypeStatus, DevicePackets.MessageArgument(Origin, Timestamp,
                                     Header, Args[6], Text.Substring(Start, Math.Min(SegmentLength, Text.Length - Start))));
                             }
                         }
