@@ -22,7 +22,7 @@ namespace JalraRa
             for(i=0;i<Grid.Rows.Count;i++)
                 for (j=0; j< Grid.Columns.Count ; j ++)
                     {
-                    if (Grid[j, i].Selected)
+                    if (Grid[j, i].Selected && !Grid.Rows[i].IsNewRow)
                         {
                         RowIndexes.Add(i);
                         break;
@@ -70,7 +70,7 @@ namespace JalraRa
 
 			try
 				{
-                Grid.Rows.Add();
+                RowIndex = Grid.Rows.Add();
 				}
 			catch (Exception )
 				{

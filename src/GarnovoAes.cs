@@ -169,7 +169,9 @@ namespace JalraRa
 						{
 						using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
 							{
-							int n=csDecrypt.Read(cipherTextTemp,0,cipherText.Length);
+							int n = 0, Count;
+							while ((Count = csDecrypt.Read(cipherTextTemp, n, cipherText.Length - n)) > 0)
+								n += Count;
 							byte[] Data =new byte[n];
 							for(n--;n>=0;n--)
 								{

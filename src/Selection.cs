@@ -65,6 +65,7 @@ namespace JalraRa
 
         private void cSel_SelectedIndexChanged(object sender, System.EventArgs e)
         {
+            if (!Visible) return; // the preselection in a constructor is no choice
             SelectedValue = cSel.Text;
             SelectedIndex = cSel.SelectedIndex;
 
@@ -110,6 +111,7 @@ namespace JalraRa
             this.cSel.Size = new System.Drawing.Size(184, 21);
             this.cSel.TabIndex = 0;
             this.cSel.SelectedIndexChanged += new System.EventHandler(this.cSel_SelectedIndexChanged);
+            this.cSel.SelectionChangeCommitted += new System.EventHandler(this.cSel_SelectedIndexChanged);
             // 
             // lSel
             // 

@@ -209,6 +209,7 @@ namespace JalraRa
         private void bOK_Click(object sender, System.EventArgs e)
             {
             long l;
+            uint Hours, Days;
 
             if (tBrowserPath.Text == "")
                 {
@@ -233,20 +234,20 @@ namespace JalraRa
 
             try
                 {
-                HistoryPeriodHours =System.Convert.ToUInt32(tHistoryPeriod.Text);
+                Hours =System.Convert.ToUInt32(tHistoryPeriod.Text);
                 }
             catch
                 {
-                HistoryPeriodHours = 0;
+                Hours = 0;
                 }
 
-            if (HistoryPeriodHours < 1)
+            if (Hours < 1)
                 {
                 MessageBox.Show("Es wird der Standardwert für die Länge der Status Historie eingesetzt !");
                 tHistoryPeriod.Text = 2 .ToString();
                 return;
                 }
-            if (HistoryPeriodHours > 8760)
+            if (Hours > 8760)
                 {
                 MessageBox.Show("Die Länge der Status Historie wurde begrenzt !");
                 tHistoryPeriod.Text = 8760.ToString ();
@@ -255,20 +256,20 @@ namespace JalraRa
 
             try
                 {
-                MessageLifetimeDays = System.Convert.ToUInt32(tMessageLifetime.Text);
+                Days = System.Convert.ToUInt32(tMessageLifetime.Text);
                 }
             catch
                 {
-                MessageLifetimeDays = 0;
+                Days = 0;
                 }
 
-            if (MessageLifetimeDays < 1)
+            if (Days < 1)
                 {
                 MessageBox.Show("Es wird der Standardwert für die Lebenszeit der Nachrichten eingesetzt !");
                 tMessageLifetime.Text = 7.ToString ();
                 return;
                 }
-            if (MessageLifetimeDays > 365)
+            if (Days > 365)
                 {
                 MessageBox.Show("Die Lebenszeit der Nachrichten wurde begrenzt !");
                 tMessageLifetime.Text = 365.ToString();
@@ -276,6 +277,8 @@ namespace JalraRa
                 }
 
             ServerPort = tServerPort.Text;
+            HistoryPeriodHours = Hours;
+            MessageLifetimeDays = Days;
             BrowserPath = tBrowserPath.Text;
 
             this.Hide();

@@ -147,7 +147,7 @@ namespace JalraRa.Tests
         public void ReplyComesWhenTheSequenceBreaksOrAsksForIt()
         {
             StartServer();
-            new Device(Identity, "Nord", "pw");
+            Device device = new Device(Identity, "Nord", "pw");
             uint Now = DevicePackets.Now();
 
             Assert.Null(SendStatus(Now - 3, 1, Timeout: 500));
@@ -157,6 +157,12 @@ namespace JalraRa.Tests
             Assert.Equal(Now - 3, Methodes.BigEndianByteArrayToUint32(Reply, 15));
             Assert.Null(SendStatus(Now, 1, Timeout: 500));
             Assert.Equal(8, SendStatus(Now + 1, 0x82)[6]);
+
+            // A full reply still has room for the ack of a message indication.
+            for (uint i = 335; i > 0; i--)
+                device.DeviceStatusHistory.Insert(0, new DeviceStatus(Now - 100 - i));
+            Reply = Send("pw", DevicePackets.MessageTypeStatus, 0x80, new byte[] { 0x38 });
+            Assert.Equal(new byte[] { 0x8a, 0x38, 0x39 }, new[] { Reply[5], Reply[6], Reply[Reply.Length - 1] });
         }
     }
 }

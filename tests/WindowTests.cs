@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Reflection;
 using System.Threading;
 using System.Net.Sockets;
 using System.Windows.Forms;
@@ -39,6 +40,12 @@ namespace JalraRa.Tests
             Window.Close();
 
             Assert.Equal(new[] { "7", "Nord", Methodes.ImportGarnovoTimestamp(Now).ToString(), "127.0.0.1", "26201" }, Shown);
+
+            // A grid that lets the user add rows keeps its new-row placeholder last.
+            Grid = new DataGridView();
+            Grid.Columns.Add("Name", "Name");
+            Assert.Equal(0, DataGridMethods.AddDataGridViewRow(Grid, "Nord"));
+            Assert.Equal(new object[] { "Nord", false, true }, new object[] { Grid.Rows[0].HeaderCell.Value, Grid.Rows[0].IsNewRow, Grid.Rows[1].IsNewRow });
         }
 
         [Fact]
@@ -91,10 +98,24 @@ namespace JalraRa.Tests
         public void SelectionHandsBackTheChosenValue()
         {
             Selection Dialog = new Selection("Gerät", new ArrayList { "Nord", "Süd" }, 200, "");
+            Dialog.Shown += delegate
+            {
+                Find<ComboBox>(Dialog, "cSel").SelectedIndex = 1;
+                Dialog.Hide();
+            };
+            Assert.Equal(new object[] { DialogResult.OK, "Süd", 1 }, new object[] { Dialog.ShowDialog(), Dialog.GetSelectedValue(), Dialog.GetSelectedIndex() });
+            Dialog.Dispose();
 
-            Find<ComboBox>(Dialog, "cSel").SelectedIndex = 1;
-
-            Assert.Equal(new object[] { "Süd", 1, DialogResult.OK }, new object[] { Dialog.GetSelectedValue(), Dialog.GetSelectedIndex(), Dialog.DialogResult });
+            // The first item is shown from the start, and only the user's pick of it in the list confirms it.
+            Dialog = new Selection("Gerät", new[] { "Nord", "Süd" }, 200);
+            Assert.Equal(new object[] { DialogResult.None, -1 }, new object[] { Dialog.DialogResult, Dialog.GetSelectedIndex() });
+            Dialog.Shown += delegate
+            {
+                typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(Find<ComboBox>(Dialog, "cSel"), new object[] { EventArgs.Empty });
+                Dialog.Hide();
+            };
+            Assert.Equal(new object[] { DialogResult.OK, "Nord", 0 }, new object[] { Dialog.ShowDialog(), Dialog.GetSelectedValue(), Dialog.GetSelectedIndex() });
             Dialog.Dispose();
         }
     }
