@@ -9,8 +9,8 @@ namespace JalraRa
         {
         public static string BrowserPath="";
         public static string ServerPort = "";
-        public static uint HistoryPeriodHours=2;
-        public static uint MessageLifetimeDays=7;
+        public static uint HistoryPeriodHours=Device.DefaultHistoryPeriodHours;
+        public static uint MessageLifetimeDays=Device.DefaultMessageLifetimeDays;
 
         const string DefaultBrowserPath = "c:\\programme\\internet explorer\\iexplore.exe";
         const string DefaultServerPort = "1023";
@@ -244,13 +244,13 @@ namespace JalraRa
             if (Hours < 1)
                 {
                 MessageBox.Show("Es wird der Standardwert für die Länge der Status Historie eingesetzt !");
-                tHistoryPeriod.Text = 2 .ToString();
+                tHistoryPeriod.Text = Device.DefaultHistoryPeriodHours.ToString();
                 return;
                 }
-            if (Hours > 8760)
+            if (Hours > Device.HistoryPeriodHoursLimit)
                 {
                 MessageBox.Show("Die Länge der Status Historie wurde begrenzt !");
-                tHistoryPeriod.Text = 8760.ToString ();
+                tHistoryPeriod.Text = Device.HistoryPeriodHoursLimit.ToString();
                 return;
                 }
 
@@ -266,13 +266,13 @@ namespace JalraRa
             if (Days < 1)
                 {
                 MessageBox.Show("Es wird der Standardwert für die Lebenszeit der Nachrichten eingesetzt !");
-                tMessageLifetime.Text = 7.ToString ();
+                tMessageLifetime.Text = Device.DefaultMessageLifetimeDays.ToString();
                 return;
                 }
-            if (Days > 365)
+            if (Days > Device.MessageLifetimeDaysLimit)
                 {
                 MessageBox.Show("Die Lebenszeit der Nachrichten wurde begrenzt !");
-                tMessageLifetime.Text = 365.ToString();
+                tMessageLifetime.Text = Device.MessageLifetimeDaysLimit.ToString();
                 return;
                 }
 
