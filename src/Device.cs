@@ -657,7 +657,7 @@ namespace JalraRa
             // StartLimit is seconds since 2000-01-01 local time minus the period; entries older
             // than that are dropped from the front, which relies on the history staying sorted.
             // Example: a two-hour period removes everything older than now minus 7200 seconds.
-            uint StartLimit = (uint)(Elapsed.Ticks / 10000000 - Settings.HistoryPeriodHours * 60 * 60);
+            uint StartLimit = (uint)(Elapsed.Ticks / TimeSpan.TicksPerSecond - Settings.HistoryPeriodHours * 60 * 60);
             while (DeviceStatusHistory.Count > 0)
             {
                 Status = (DeviceStatus)DeviceStatusHistory[0];
@@ -847,7 +847,7 @@ namespace JalraRa
             // Same cutoff as the history limit, in days: seven days subtract 604800 seconds.
             // Messages are removed from the front only, so an older message behind a newer one
             // stays until the front one expires.
-            uint StartLimit = (uint)(Elapsed.Ticks / 10000000 - Settings.MessageLifetimeDays * 60 * 60 * 24);
+            uint StartLimit = (uint)(Elapsed.Ticks / TimeSpan.TicksPerSecond - Settings.MessageLifetimeDays * 60 * 60 * 24);
             if (AdminMessages != null)
             {
                 while (AdminMessages.Count > 0)
@@ -866,12 +866,11 @@ namespace JalraRa
         static public void CheckLifetimes()
         {
             long Now, Difference;
-            DateTime NowTime = DateTime.Now;
-            Now = NowTime.Ticks;
+            Now = DateTime.Now.Ticks;
             Difference = Now - LastLifetimeCheckTicks;
-            // Checks run at most once a minute; 600000000 ticks of 100 ns are 60 seconds. The
-            // first call always runs, since the last-check time starts at 0.
-            if (Difference > 600000000)  // 60s
+            // Checks run at most once a minute. The first call always runs, since the last-check
+            // time starts at 0.
+            if (Difference > TimeSpan.TicksPerMinute)
             {
                 foreach (Device device in Device.DeviceList)
                 {
