@@ -174,8 +174,8 @@ namespace JalraRa
             int ArgumentLen = 0, SecondaryArgumentLen = 0;
             int ArgumentStartIndexInner;
             DeviceStatus NewStatus, ExistingStatus;
-            bool AdminMessageOverAirReceived = false;
-            bool StatusOverAirReceived = false;
+            bool MessageAvailableIndicationReceived = false;
+            bool MessageIndicationReceived = false;
 
             if (CryptedMessage.Length == 0)
                 return;
@@ -237,13 +237,13 @@ namespace JalraRa
 
                     case ArgumentTypeMessageAvailableIndication:
                         {
-                            AdminMessageOverAirReceived = true; // device has already received message
+                            MessageAvailableIndicationReceived = true; // device has already received message
                         }
                         break;
 
                     case ArgumentTypeMessageIndication:
                         {
-                            StatusOverAirReceived = true; // device has already received message
+                            MessageIndicationReceived = true; // device has already received message
                             // The fixed part is one origin byte, a four-byte timestamp, a
                             // four-byte header and a two-byte address length; the next two checks
                             // keep both variable reads inside the buffer.
@@ -438,7 +438,7 @@ namespace JalraRa
             // sets bit 0x80 to ask for one, or when a message indication must be confirmed. After
             // a reply the count restarts at 1, so a run of in-order reports is answered only once
             // it breaks or is flagged.
-            if ((MessageSecondaryType != ExpectedSequenceNumber) || ((MessageSecondaryType & 0x80) != 0) || AdminMessageOverAirReceived || StatusOverAirReceived)
+            if ((MessageSecondaryType != ExpectedSequenceNumber) || ((MessageSecondaryType & 0x80) != 0) || MessageAvailableIndicationReceived || MessageIndicationReceived)
             {
                 byte[] StatusReply = new byte[MessagePayloadMaxLen];
                 int SecondaryPayloadLen = 0;
@@ -471,11 +471,11 @@ namespace JalraRa
                 StatusReply[1] = (byte)((SecondaryPayloadLen >> 7) | 0x80);
                 StatusReply[2] = (byte)(SecondaryPayloadLen & 0x7f);
                 ReplyPayloadLen = 3 + SecondaryPayloadLen;
-                if (AdminMessageOverAirReceived)
+                if (MessageAvailableIndicationReceived)
                 {
                     StatusReply[ReplyPayloadLen++] = ArgumentTypeMessageAvailableIndicationAck;
                 }
-                if (StatusOverAirReceived)
+                if (MessageIndicationReceived)
                 {
                     StatusReply[ReplyPayloadLen++] = ArgumentTypeMessageIndicationAck;
                 }
@@ -497,7 +497,7 @@ namespace JalraRa
             ArgumentType = Message[MessageStartIndex];
             ArgumentStartIndex = MessageStartIndex + 1;
 
-            int ArgumentStartIndexInner = 0;
+            int LengthFieldLen = 0;
             switch (ArgumentType)
             {
                 case ArgumentTypeGeoPosition:
@@ -529,7 +529,7 @@ namespace JalraRa
                         return false;
                     }
                     ArgumentLen = Message[MessageStartIndex + 1];
-                    ArgumentStartIndexInner = 1;
+                    LengthFieldLen = 1;
                     if (ArgumentLen >= 0x80)
                     {
                         if (MessageStartIndex + 2 >= MessageStopIndex)
@@ -541,16 +541,16 @@ namespace JalraRa
                         // bytes 0x81 0x05 give (1 << 7) | 5 = 133. The second byte is taken whole,
                         // so a value above 0x7f there overlaps the high part.
                         ArgumentLen = (ArgumentLen & 0x7f) << 7 | Message[MessageStartIndex + 2];
-                        ArgumentStartIndexInner = 2;
+                        LengthFieldLen = 2;
                     }
                     break;
             }
-            if (MessageStartIndex + (1 + ArgumentStartIndexInner + ArgumentLen) > MessageStopIndex)
+            if (MessageStartIndex + (1 + LengthFieldLen + ArgumentLen) > MessageStopIndex)
             {
                 return false;
             }
-            ArgumentStartIndex = MessageStartIndex + (1 + ArgumentStartIndexInner);
-            MessageStartIndex = MessageStartIndex + (1 + ArgumentStartIndexInner + ArgumentLen);
+            ArgumentStartIndex = MessageStartIndex + (1 + LengthFieldLen);
+            MessageStartIndex = MessageStartIndex + (1 + LengthFieldLen + ArgumentLen);
             return true;
         }
 
@@ -837,7 +837,7 @@ namespace JalraRa
 
         private void CheckAdminMessagesLifetime()
         {
-            AdminMessage Status;
+            AdminMessage Message;
             DateTime Epoch = new DateTime(2000, 1, 1, 0, 0, 0);
             DateTime Now = DateTime.Now;
             TimeSpan Elapsed = Now - Epoch;
@@ -852,8 +852,8 @@ namespace JalraRa
             {
                 while (AdminMessages.Count > 0)
                 {
-                    Status = (AdminMessage)AdminMessages[0];
-                    if (Status.Timestamp >= StartLimit)
+                    Message = (AdminMessage)AdminMessages[0];
+                    if (Message.Timestamp >= StartLimit)
                         break;
                     AdminMessages.RemoveAt(0);
                     SetNewDeviceStatusReceived();
