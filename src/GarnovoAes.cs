@@ -152,7 +152,7 @@ namespace JalraRa
             // Create an Aes object
             // with the specified key and IV.
             var IV = new byte[16];
-			byte[] cipherTextTemp = new byte [cipherText.Length];
+			byte[] plainTextBuffer = new byte [cipherText.Length];
             foreach (int x in IV)
                 IV[x] = 00;
 
@@ -170,12 +170,12 @@ namespace JalraRa
 						using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
 							{
 							int n = 0, Count;
-							while ((Count = csDecrypt.Read(cipherTextTemp, n, cipherText.Length - n)) > 0)
+							while ((Count = csDecrypt.Read(plainTextBuffer, n, cipherText.Length - n)) > 0)
 								n += Count;
 							byte[] Data =new byte[n];
 							for(n--;n>=0;n--)
 								{
-								Data[n] = cipherTextTemp[n];
+								Data[n] = plainTextBuffer[n];
 								}
 
 							return Data;
