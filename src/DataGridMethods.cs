@@ -66,7 +66,7 @@ namespace JalraRa
 
 		public static int AddDataGridViewRow (DataGridView Grid, string RowCaption)
 			{
-			int RowIndex = Grid.Rows.Count ;
+			int RowIndex;
 
 			try
 				{
@@ -246,7 +246,7 @@ namespace JalraRa
 
             for (i = 0; i < Grid.RowCount; i++)
 			    {
-                Height += Grid.Rows[i].Height;;
+                Height += Grid.Rows[i].Height;
 			    }
             Grid.Height = Height + 3;  // 3 Randpixel für evtl. scrollbar in der DataGridView
 			}
