@@ -452,9 +452,8 @@ namespace JalraRa
                     {
                         // Stops before the reply buffer overflows; with the three header bytes and
                         // room for the two ack bytes below, at most 334 timestamps fit in
-                        // MessagePayloadMaxLen. Entries left
-                        // unacknowledged here are picked up by the next reply, since only the ones
-                        // written are marked acknowledged.
+                        // MessagePayloadMaxLen. Entries left unacknowledged here are picked up by
+                        // the next reply, since only the ones written are marked acknowledged.
                         if ((3 + SecondaryPayloadLen + 4 + 2) > MessagePayloadMaxLen)
                             break;
                         Methodes.Uint32ToBigEndianByteArray(StatusReply, 3 + SecondaryPayloadLen, NewStatus.TimeStamp);
